@@ -38,8 +38,6 @@ public sealed class CloudServer : IDisposable
         _ = AcceptLoopAsync();
     }
 
-    public void Stop() => _listener.Stop();
-
     public void Dispose() => _listener.Close();
 
     private async Task AcceptLoopAsync()
@@ -47,9 +45,9 @@ public sealed class CloudServer : IDisposable
         while (_listener.IsListening)
         {
             HttpListenerContext context;
+            // Closing the listener ends the wait with an exception, which ends the loop.
             try { context = await _listener.GetContextAsync(); }
-            catch (Exception) when (!_listener.IsListening) { return; }
-            catch (HttpListenerException) { return; }
+            catch (Exception) { return; }
             _ = Task.Run(() => HandleAsync(context));
         }
     }
