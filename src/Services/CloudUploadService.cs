@@ -17,8 +17,7 @@ public static class CloudUploadService
 
     public static Task<string?> UploadAsync(BitmapSource image, bool optimized, IProgress<double> progress, CancellationToken ct)
     {
-        var format = optimized ? SaveFormat.Jpeg : SaveFormat.Png;
-        var data = ScreenCaptureService.Encode(image, format, 85);
+        var data = ScreenCaptureService.Encode(image, optimized ? SaveFormat.Jpeg : SaveFormat.Png);
         return UploadAsync(data, optimized ? "image/jpeg" : "image/png", progress, ct);
     }
 

@@ -76,11 +76,11 @@ public static class ScreenCaptureService
         return path;
     }
 
-    /// <summary>Encodes the image as PNG, or as JPEG at the given quality.</summary>
-    internal static byte[] Encode(BitmapSource image, SaveFormat format, int jpegQuality = 85)
+    /// <summary>Encodes the image as PNG, or as JPEG at quality 85.</summary>
+    internal static byte[] Encode(BitmapSource image, SaveFormat format)
     {
         BitmapEncoder encoder = format == SaveFormat.Jpeg
-            ? new JpegBitmapEncoder { QualityLevel = jpegQuality }
+            ? new JpegBitmapEncoder { QualityLevel = 85 }
             : new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(image));
         using var stream = new MemoryStream();
