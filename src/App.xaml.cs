@@ -55,7 +55,7 @@ public partial class App : Application
         // Relaunch as admin if the user opted in (skip if already elevated).
         if (AppSettings.Instance.RunElevated && !StartupService.IsRunningAsAdmin())
         {
-            if (StartupService.RelaunchElevated())
+            if (RelaunchElevated())
             {
                 Shutdown();
                 return;
@@ -120,6 +120,23 @@ public partial class App : Application
 
         // Start QR scanner in background mode if enabled
         UpdateQrScanner();
+    }
+
+    /// <summary>
+    /// Frees the single-instance mutex so the elevated copy can take it, and takes it back when
+    /// the copy did not start.
+    /// </summary>
+    internal static bool RelaunchElevated()
+    {
+        _mutex?.ReleaseMutex();
+        if (StartupService.RelaunchElevated())
+        {
+            _mutex?.Dispose();
+            _mutex = null;
+            return true;
+        }
+        _mutex?.WaitOne();
+        return false;
     }
 
     private void SetupTrayIcon()

@@ -100,7 +100,7 @@ public partial class SettingsWindow : Window
         // Shut down only when elevation was newly turned on, this process is not elevated, and the
         // relaunch started; otherwise the dialog just closes.
         if (elevationChanged && settings.RunElevated && !StartupService.IsRunningAsAdmin()
-            && StartupService.RelaunchElevated())
+            && App.RelaunchElevated())
         {
             System.Windows.Application.Current.Shutdown();
             return;
