@@ -1766,10 +1766,13 @@ public partial class OverlayWindow : Window
                 return;
             }
 
-            using var bitmap = new System.Drawing.Bitmap(w, h,
+            // PrintWindow draws from the outer window rectangle's origin, so the window is printed
+            // at that size and the frame bounds are cropped out of it afterwards.
+            NativeMethods.GetWindowRect(hwnd, out var outer);
+            using var full = new System.Drawing.Bitmap(outer.Right - outer.Left, outer.Bottom - outer.Top,
                 System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            using (var gfx = System.Drawing.Graphics.FromImage(bitmap))
+            using (var gfx = System.Drawing.Graphics.FromImage(full))
             {
                 var hdc = gfx.GetHdc();
                 // Flag 2 is PW_RENDERFULLCONTENT, which lets windows drawn with DirectComposition
@@ -1783,6 +1786,7 @@ public partial class OverlayWindow : Window
                     return;
                 }
             }
+            using var bitmap = full.Clone(new System.Drawing.Rectangle(rect.Left - outer.Left, rect.Top - outer.Top, w, h), full.PixelFormat);
 
             // The PNG round trip turns the System.Drawing bitmap into a WPF BitmapSource. OnLoad
             // decodes eagerly, so the frame stays valid after the stream is disposed.
