@@ -1106,8 +1106,10 @@ public partial class OverlayWindow : Window
                     _movingGroup = group;
                     _moveStartMouse = pos;
                     _moveStartPositions = new List<Point>();
+                    // A highlight has no Canvas.Left/Top until its first move, which counts as 0.
                     foreach (var item in group)
-                        _moveStartPositions.Add(new Point(Canvas.GetLeft(item), Canvas.GetTop(item)));
+                        _moveStartPositions.Add(new Point(double.IsNaN(Canvas.GetLeft(item)) ? 0 : Canvas.GetLeft(item),
+                            double.IsNaN(Canvas.GetTop(item)) ? 0 : Canvas.GetTop(item)));
                     OverlayCanvas.CaptureMouse();
                     return true;
                 }
@@ -1148,7 +1150,8 @@ public partial class OverlayWindow : Window
         {
             for (int i = 0; i < polyline.Points.Count - 1; i++)
             {
-                if (PointToLineDistance(pos, polyline.Points[i], polyline.Points[i + 1])
+                // The points stay where they were drawn; a move shifts the polyline by Left/Top.
+                if (PointToLineDistance(pos - new Vector(left, top), polyline.Points[i], polyline.Points[i + 1])
                     < polyline.StrokeThickness / 2 + 5)
                     return true;
             }
