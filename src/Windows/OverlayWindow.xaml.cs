@@ -53,6 +53,8 @@ public partial class OverlayWindow : Window
     private int _stepCounter = 1;
 
     private TextBox? _activeTextBox;
+    // The text group that TryEditText took off the undo stack, and where it stood; Escape puts it back.
+    private (int Index, List<UIElement> Group)? _editedText;
     private List<UIElement>? _movingGroup;
     private Point _moveStartMouse;
     private List<Point>? _moveStartPositions;
@@ -942,6 +944,7 @@ public partial class OverlayWindow : Window
         // HasActiveInput false from here on.
         var tb = _activeTextBox;
         _activeTextBox = null;
+        _editedText = null;
 
         if (string.IsNullOrWhiteSpace(tb.Text))
         {
@@ -977,12 +980,18 @@ public partial class OverlayWindow : Window
         var tb = _activeTextBox;
         _activeTextBox = null;
         OverlayCanvas.Children.Remove(tb);
+        if (_editedText is { } edited)
+        {
+            _drawUndoStack.Insert(edited.Index, edited.Group);
+            OverlayCanvas.Children.Add(edited.Group[0]);
+            _editedText = null;
+        }
     }
 
     /// <summary>
     /// Only groups holding a single TextBlock are editable text. The newest group is searched
     /// first, so the topmost text wins. The text leaves the undo stack here and returns on the top
-    /// when it is committed again.
+    /// when it is committed again, or to its old place when the edit is cancelled.
     /// </summary>
     private bool TryEditText(Point pos)
     {
@@ -1002,6 +1011,7 @@ public partial class OverlayWindow : Window
                 if (pos.X >= left - 5 && pos.X <= left + w + 5 &&
                     pos.Y >= top - 5 && pos.Y <= top + h + 5)
                 {
+                    _editedText = (g, group);
                     _drawUndoStack.RemoveAt(g);
                     OverlayCanvas.Children.Remove(tb);
                     _activeTextBox = new TextBox
