@@ -32,7 +32,7 @@ namespace KShot.Windows
             Color.FromRgb(255, 255, 255),  // White
             Color.FromRgb(33, 33, 33),     // Dark
         };
-        private Color _currentColor = Colors.Red;
+        private Color _currentColor = Palette[0];
         private double _strokeSize = 3;
 
         // Undo stack: each entry is a group of elements added together
