@@ -133,6 +133,7 @@ public partial class SettingsWindow : Window
     {
         if (_isRecordingHotkey)
         {
+            HotkeyDisplay.Text = FormatHotkey(_recordedModifiers, _recordedKey);
             StopRecordingHotkey();
             return;
         }
