@@ -158,7 +158,7 @@ namespace KShot.Windows
         {
             // This can run before the named elements exist.
             if (ZoomValueLabel is not null)
-                ZoomValueLabel.Text = $"{(int)(_zoomLevel * 100)}%";
+                ZoomValueLabel.Text = $"{Math.Round(_zoomLevel * 100)}%";
         }
 
         private void ZoomIn_Click(object sender, RoutedEventArgs e) => ZoomIn();
