@@ -818,8 +818,11 @@ public partial class App : Application
             if (_qrScanTimer != null && _qrScanTimer.Interval != interval)
                 _qrScanTimer.Interval = interval;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // A failed grab would otherwise leave the boxes cloaked.
+            ShowQrBoxes();
+            LogService.Error("Background QR scan failed", ex);
         }
         finally
         {
