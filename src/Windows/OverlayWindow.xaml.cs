@@ -253,6 +253,7 @@ public partial class OverlayWindow : Window
 
     private void EnterDrawMode()
     {
+        _ocrSelectionMode = false;
         _isDrawMode = true;
         IsEditorOpen = true;
         EditorRequested = true;
