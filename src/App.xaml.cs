@@ -29,6 +29,7 @@ public partial class App : Application
     private readonly Dictionary<string, int> _qrMissCount = new();
     private readonly object _qrLock = new();
     private const int QrMissThreshold = 3; // close after this many consecutive misses
+    private const int HOTKEY_ID = 9000;
     private SettingsWindow? _settingsWindow;
     private CancellationTokenSource? _uploadCts;
 
@@ -188,8 +189,6 @@ public partial class App : Application
     private void RegisterConfiguredHotkey()
     {
         if (_hwndSource == null) return;
-
-        const int HOTKEY_ID = 9000;
 
         // Unregistering first lets this method run again after settings close without the old
         // combination staying bound; unregistering an id that was never registered just fails
@@ -364,7 +363,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Hotkey messages with any id other than 9000 fall through unhandled; the return value is
+    /// Hotkey messages with any id other than HOTKEY_ID fall through unhandled; the return value is
     /// ignored by HwndSource unless handled is set.
     /// </summary>
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
@@ -372,9 +371,7 @@ public partial class App : Application
         if (msg == NativeMethods.WM_HOTKEY)
         {
             int id = wParam.ToInt32();
-            // 9000 must match HOTKEY_ID in RegisterConfiguredHotkey and the id unregistered in
-            // ExitApplication.
-            if (id == 9000) // Our hotkey
+            if (id == HOTKEY_ID) // Our hotkey
             {
                 TriggerCapture();
                 handled = true;
@@ -961,7 +958,7 @@ public partial class App : Application
         CloseQrBoxes();
         if (_hwndSource != null)
         {
-            NativeMethods.UnregisterHotKey(_hwndSource.Handle, 9000);
+            NativeMethods.UnregisterHotKey(_hwndSource.Handle, HOTKEY_ID);
             _hwndSource.Dispose();
         }
 
