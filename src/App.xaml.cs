@@ -173,14 +173,14 @@ public partial class App : Application
     {
         // A zero-size, style-less message window exists only to receive WM_HOTKEY, since the app
         // has no main window.
-        var hwndSource = new HwndSourceParameters("KShotHotkeyWindow")
+        var parameters = new HwndSourceParameters("KShotHotkeyWindow")
         {
             Width = 0,
             Height = 0,
             WindowStyle = 0
         };
 
-        _hwndSource = new HwndSource(hwndSource);
+        _hwndSource = new HwndSource(parameters);
         _hwndSource.AddHook(WndProc);
 
         RegisterConfiguredHotkey();
@@ -498,13 +498,12 @@ public partial class App : Application
             // Display QR boxes over the overlay.
             if (qrResults != null && qrResults.Count > 0)
             {
-                var res = qrResults;
                 // Loaded priority lets the overlay finish layout first, so boxes created after it
                 // can be placed above it.
                 Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
                 {
                     CloseQrBoxes();
-                    AddQrBoxes(res);
+                    AddQrBoxes(qrResults);
                 });
             }
         }
@@ -689,10 +688,9 @@ public partial class App : Application
                 {
                     ScreenCaptureService.CopyToClipboard(image);
                     var path = ScreenCaptureService.SaveToTemp(image);
-                    var toast = new ToastWindow();
                     var error = CloudUploadService.LastError;
                     var message = error != null ? "Upload failed: " + error : "Upload failed — saved locally";
-                    toast.Show(image, path, message);
+                    new ToastWindow().Show(image, path, message);
                 }
             }
             catch (OperationCanceledException)
@@ -726,7 +724,7 @@ public partial class App : Application
         if (mode == QrCodeMode.Background)
         {
             // Fixed slow interval; handler shortens it when boxes are on screen.
-            _qrScanTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+            _qrScanTimer = new DispatcherTimer { Interval = QrIntervalIdle };
             _qrScanTimer.Tick += OnQrScanTick;
             _qrScanTimer.Start();
         }
