@@ -457,7 +457,7 @@ public partial class OverlayWindow : Window
             for (int i = 0; i < _snapWindows.Count; i++)
             {
                 var snap = _snapWindows[i];
-                if (IsNearWindowBorder(current, snap.VisibleRect, 8.0))
+                if (IsNearWindowBorder(current, snap.VisibleRect, SnapThreshold))
                 {
                     bool occluded = false;
                     for (int j = 0; j < i; j++)
@@ -750,8 +750,7 @@ public partial class OverlayWindow : Window
                 if (_previewBlur != null)
                 {
                     OverlayCanvas.Children.Remove(_previewBlur);
-                    var regionElements = CreateBlurRegion(_drawStart, pos);
-                    newElements.AddRange(regionElements);
+                    newElements.AddRange(CreateBlurRegion(_drawStart, pos));
                 }
                 _previewBlur = null;
                 break;
@@ -1470,7 +1469,7 @@ public partial class OverlayWindow : Window
             // include the invisible resize border around the visible frame. VisibleRect is what
             // the snap highlight and hit test use, while CanvasRect keeps the raw window
             // rectangle.
-            var hr = NativeMethods.DwmGetWindowAttribute(hWnd, 9 /* DWMWA_EXTENDED_FRAME_BOUNDS */, out NativeMethods.RECT fb,
+            var hr = NativeMethods.DwmGetWindowAttribute(hWnd, NativeMethods.DWMWA_EXTENDED_FRAME_BOUNDS, out NativeMethods.RECT fb,
                 System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.RECT>());
             if (hr == 0)
             {
@@ -1661,13 +1660,12 @@ public partial class OverlayWindow : Window
         if (!IsHitTestVisible || _fullScreenshot == null) return;
         if (!_isDrawMode) return;
 
-        var fakeSender = BtnOcr;
         // A synthetic left-button event lets the keyboard shortcut share the button's code path.
         var args = new MouseButtonEventArgs(Mouse.PrimaryDevice, 0, MouseButton.Left)
         {
             RoutedEvent = MouseLeftButtonDownEvent
         };
-        BtnOcr_Click(fakeSender, args);
+        BtnOcr_Click(BtnOcr, args);
     }
 
     private void CustomColor_Click(object sender, MouseButtonEventArgs e)
@@ -1761,7 +1759,7 @@ public partial class OverlayWindow : Window
         {
             // The extended frame bounds exclude the invisible resize border. Without them,
             // GetWindowRect is used, and the capture may include a transparent margin.
-            var hr = NativeMethods.DwmGetWindowAttribute(hwnd, 9 /* DWMWA_EXTENDED_FRAME_BOUNDS */, out NativeMethods.RECT rect,
+            var hr = NativeMethods.DwmGetWindowAttribute(hwnd, NativeMethods.DWMWA_EXTENDED_FRAME_BOUNDS, out NativeMethods.RECT rect,
                 System.Runtime.InteropServices.Marshal.SizeOf<NativeMethods.RECT>());
             if (hr != 0)
             {
