@@ -96,11 +96,9 @@ namespace KShot.Windows
             var screenHeight = SystemParameters.WorkArea.Height * 0.9;
             var toolbarWidth = 40;
             var toolbarHeight = 80;
-            var imgW = image.PixelWidth;
-            var imgH = image.PixelHeight;
 
-            Width = Math.Min(imgW + toolbarWidth, screenWidth);
-            Height = Math.Min(imgH + toolbarHeight, screenHeight);
+            Width = Math.Min(image.PixelWidth + toolbarWidth, screenWidth);
+            Height = Math.Min(image.PixelHeight + toolbarHeight, screenHeight);
         }
 
         private void OnLoaded(object sender, RoutedEventArgs e)
@@ -419,8 +417,7 @@ namespace KShot.Windows
                         // The dashed outline is only a preview; the pixelated image takes its
                         // place.
                         EditorCanvas.Children.Remove(_previewBlur);
-                        var blurRegion = CreateBlurRegion(_drawStart, pos);
-                        added.AddRange(blurRegion);
+                        added.AddRange(CreateBlurRegion(_drawStart, pos));
                     }
                     _previewBlur = null;
                     break;
@@ -664,7 +661,7 @@ namespace KShot.Windows
             if (el is Line line)
             {
                 // Cache original endpoints on first move
-                if (!(line.Tag is Point[] tag))
+                if (line.Tag is not Point[])
                     line.Tag = new[] { new Point(line.X1, line.Y1), new Point(line.X2, line.Y2) };
                 var origPts = (Point[])line.Tag;
                 line.X1 = origPts[0].X + dx;
@@ -758,7 +755,7 @@ namespace KShot.Windows
 
             // The magnifier shows 40 source pixels across, scaled 3× into the 120 px output, with
             // the cursor at the centre.
-            var sampleSize = 120 / (3.0 * 1.0); // 120 / 3 = 40 source pixels
+            var sampleSize = MagnifierSize / MagnifierZoom; // 120 / 3 = 40 source pixels
             var srcX = pos.X - sampleSize / 2;
             var srcY = pos.Y - sampleSize / 2;
             const int dstSize = 120;
@@ -767,7 +764,6 @@ namespace KShot.Windows
             var canvasW = EditorCanvas.Width;
             var canvasH = EditorCanvas.Height;
 
-            // Hide the magnifier so it is not captured in its own view
             var rtb = new RenderTargetBitmap(dstSize, dstSize, 96, 96, PixelFormats.Pbgra32);
             // Hidden while rendering so the magnifier does not show up inside its own picture.
             // Visible is set again once the render is done.
@@ -776,7 +772,7 @@ namespace KShot.Windows
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())
             {
-                dc.PushTransform(new ScaleTransform(3, 3));
+                dc.PushTransform(new ScaleTransform(MagnifierZoom, MagnifierZoom));
                 dc.PushTransform(new TranslateTransform(-srcX, -srcY));
                 // A VisualBrush of the whole canvas, so the view includes shapes already drawn as
                 // well as the captured image.
