@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using KShot.Interop;
 using KShot.Services;
 
 namespace KShot.Windows;
@@ -46,8 +47,7 @@ public partial class SettingsWindow : Window
         ComboStartup.SelectedIndex = (int)(settings.Startup ?? StartupMode.WithSystem);
 
         // save folder
-        var saveFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Screenshots");
-        SaveFolderPath.Text = saveFolder;
+        SaveFolderPath.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Screenshots");
 
         // hotkey
         _recordedModifiers = settings.HotkeyModifiers;
@@ -168,10 +168,10 @@ public partial class SettingsWindow : Window
         uint modifiers = 0;
         // Bits follow the Win32 hotkey modifiers: Alt 1, Ctrl 2, Shift 4, Win 8; Ctrl+Shift gives
         // 6.
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) modifiers |= 0x0002;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) modifiers |= 0x0004;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) modifiers |= 0x0001;
-        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Windows)) modifiers |= 0x0008;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) modifiers |= NativeMethods.MOD_CONTROL;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) modifiers |= NativeMethods.MOD_SHIFT;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) modifiers |= NativeMethods.MOD_ALT;
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Windows)) modifiers |= NativeMethods.MOD_WIN;
 
         // A key without a modifier is rejected and recording continues, leaving the previous
         // hotkey stored.
@@ -203,10 +203,10 @@ public partial class SettingsWindow : Window
         var parts = new System.Collections.Generic.List<string>();
         // Order in the text is fixed as Win, Ctrl, Shift, Alt regardless of press order, e.g.
         // "Ctrl + Shift + S".
-        if ((modifiers & 0x0008) != 0) parts.Add("Win");
-        if ((modifiers & 0x0002) != 0) parts.Add("Ctrl");
-        if ((modifiers & 0x0004) != 0) parts.Add("Shift");
-        if ((modifiers & 0x0001) != 0) parts.Add("Alt");
+        if ((modifiers & NativeMethods.MOD_WIN) != 0) parts.Add("Win");
+        if ((modifiers & NativeMethods.MOD_CONTROL) != 0) parts.Add("Ctrl");
+        if ((modifiers & NativeMethods.MOD_SHIFT) != 0) parts.Add("Shift");
+        if ((modifiers & NativeMethods.MOD_ALT) != 0) parts.Add("Alt");
 
         var key = KeyInterop.KeyFromVirtualKey((int)vk);
         parts.Add(key.ToString());
